@@ -1,0 +1,30 @@
+namespace Dravitix;
+
+public sealed record AdSet {
+    public int Version { get; init; }
+    /// <summary>
+    /// This has no default and may be null.
+    /// </summary>
+    public AdRules Rules { get; init; }
+    /// <summary>
+    /// Record equality compares this list by reference, so two sets with the same ads are unequal
+    /// unless they share one list instance.
+    /// </summary>
+    public List<Ad> Ads { get; init; } = [];
+}
+
+/// <summary>
+/// Every rule is nullable, so an unset value stays distinct from zero.
+/// </summary>
+public sealed record AdRules {
+    /// <summary>Смена креатива в сплэше, секунд.</summary>
+    public double? SplashRotateSeconds { get; init; }
+    /// <summary>Первое появление промо, секунд.</summary>
+    public double? PromoFirstSeconds { get; init; }
+    /// <summary>Период повторного появления промо, секунд.</summary>
+    public double? PromoEverySeconds { get; init; }
+    /// <summary>Сколько держать показ промо, секунд.</summary>
+    public double? PromoShowSeconds { get; init; }
+    /// <summary>Лимит показов промо в сутки.</summary>
+    public int? PromoMaxPerDay { get; init; }
+}
