@@ -28,3 +28,23 @@ public sealed record AdRules {
     /// <summary>Лимит показов промо в сутки.</summary>
     public int? PromoMaxPerDay { get; init; }
 }
+
+/// <summary>
+/// One ad. Every field but Slot is optional, so a feed can leave out what a surface doesn't show.
+/// </summary>
+public sealed record Ad {
+    /// <summary>The surface it is for: "splash", "promo", "manager" or "preinstall".</summary>
+    public string Slot { get; init; } = "";
+    /// <summary>The platforms it runs on; null for every platform.</summary>
+    public List<string>? Platforms { get; init; }
+    public string Title { get; init; } = "";
+    public string? Body { get; init; }
+    public string? Cta { get; init; }
+    public string? Icon { get; init; }
+    public string? Image { get; init; }
+    public string? Color { get; init; }
+    public string? Url { get; init; }
+    /// <summary>The Android package of a recommended game, and the address of its APK.</summary>
+    public string? Package { get; init; }
+    public string? Apk { get; init; }
+}

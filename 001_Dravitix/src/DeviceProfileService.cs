@@ -58,7 +58,7 @@ public sealed record HostLimits(int Processors, int MemoryMB)
 public sealed record DeviceProfile(int Cores, int MemoryMB, int Width, int Height, int Dpi, int Fps)
 {
     // 새로 만들 기기는 1280×720·320 dpi·60 fps에 엔진이 권하는 코어·메모리로 만들고 한계 안으로 맞춥니다.
-    public static DeviceProfile Standard(HostLimits limits) => new(
+    public static DeviceProfile Standard(HostLimits limits) => new DeviceProfile(
         Engine.CpuCores(limits.Processors), Engine.RamMegabytes(limits.MemoryMB * 1024L * 1024L),
         1280, 720, 320, 60).Validated(limits);
 

@@ -54,6 +54,9 @@ public sealed class HotkeyTable
     /// <summary>바꾼 것만 남긴다 — id→키 (빈 칸은 null)</summary>
     public Dictionary<string, Hotkey?> Custom { get; private set; } = [];
 
+    /// <summary>저장된 바꾼 키로 만든다 — null이면 모두 기본</summary>
+    public HotkeyTable(Dictionary<string, Hotkey?>? custom) => Custom = custom is null ? [] : new(custom);
+
     /// <summary>지금 키 — 안 바꿨으면 기본</summary>
     public Hotkey? Key(string id) =>
         Custom.TryGetValue(id, out var custom) ? custom : Defaults.FirstOrDefault(d => d.Id == id).Key;
