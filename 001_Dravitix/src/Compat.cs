@@ -24,7 +24,8 @@ public sealed record CompatRuleSet {
 public sealed record CompatContext(string Package, string Graphics,
     string AppVersion, int MemoryMB, int Cores, string Gpu, string Os = "windows");
 
-public sealed record CompatAdvice(string RuleId, string Message, EngineSettings Settings);
+/// <summary>Settings is null for a rule that only gives a message.</summary>
+public sealed record CompatAdvice(string RuleId, string Message, EngineSettings? Settings);
 
 /// <summary>호환성 규칙.</summary>
 public static class CompatRules {
@@ -101,6 +102,37 @@ public static class CompatRules {
             if (left != right) return left < right ? -1 : 1;
         }
         return 0;
+    }
+
+    /// <summary>
+    /// 지금 환경에 맞는 첫 규칙 중 무언가를 바꾸는 것의 권고. 메시지만 있는 규칙은 설정 없이 권한다.
+    /// 맞는 규칙이 없으면 null.
+    /// </summary>
+    public static CompatAdvice? Advice(CompatRuleSet set, CompatContext context, EngineSettings settings, HostLimits host) {
+        foreach (var rule in set.Rules.Where(r => Matches(r.When, context))) {
+            var d = rule.Do;
+            if (d is { Graphics: null, MemoryMB: null, Cores: null, Width: null, Height: null, Dpi: null }) {
+                if (d.Message is not null) return new CompatAdvice(rule.Id, d.Message, null);
+                continue;
+            }
+            var now = settings.Device;
+            var next = settings with {
+                Graphics = (d.Graphics is null ? null : ParseGraphics(d.Graphics)) ?? settings.Graphics,
+                Device = (now with {
+                    MemoryMB = d.MemoryMB ?? now.MemoryMB, Cores = d.Cores ?? now.Cores,
+                    Width = d.Width ?? now.Width, Height = d.Height ?? now.Height, Dpi = d.Dpi ?? now.Dpi,
+                }).Validated(host),
+            };
+            if (next == settings) continue;
+            var changes = new List<string>();
+            if (next.Graphics != settings.Graphics) changes.Add(L.F($"그래픽 {GraphicsName(next.Graphics)}"));
+            if (next.Device.MemoryMB != now.MemoryMB) changes.Add(L.F($"메모리 {next.Device.MemoryMB} MB"));
+            if (next.Device.Cores != now.Cores) changes.Add(L.F($"코어 {next.Device.Cores}개"));
+            if (next.Device.Resolution != now.Resolution) changes.Add(next.Device.Resolution.Title);
+            if (next.Device.Dpi != now.Dpi) changes.Add(L.F($"DPI {next.Device.Dpi}"));
+            return new CompatAdvice(rule.Id, d.Message ?? L.F($"이 게임에는 이 설정을 권합니다: {string.Join(", ", changes)}"), next);
+        }
+        return null;
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public partial class SettingsWindow : Window
         // With no installed size known, the first choice is selected and StorageChanged stays
         // false, so no wipe warning is shown.
         StorageChoice.SelectedIndex = _currentStorage is { } cur ? Array.IndexOf(_storageSizes, cur) : 0;
-        AdEmail.Text = "contact@studio.example";
+        AdEmail.Text = AdInquiry.Email;
 
         _initial = current;
         _prefs = prefs;
