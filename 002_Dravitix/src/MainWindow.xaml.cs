@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         Status.Text = L.T("설치할 파일을 확인하는 중…");
         StatusDetail.Visibility = Visibility.Collapsed;
         var plan = await installer.PlanAsync(_closing.Token);
-        var total = plan.Sum(item => item.Package.Size);   // 받을 용량
+        var total = plan.Sum(item => item.package.Size);   // 받을 용량
         var drive = new DriveInfo(System.IO.Path.GetPathRoot(Engine.OwnSdk)!);
         // SDK 는 Debug·임시 파일 때문에 패키지 안의 용량보다 많이 차지한다. 기본 공간까지 잡아 계산한다(명세 3.2).
         const long headroom = 15L << 30;
@@ -1006,7 +1006,7 @@ public partial class MainWindow : Window
         {
             Width = 20,
             Height = 20,
-            Data = (Geometry)Application.Current.FindResource("Icon." + name),
+            Data = (System.Windows.Media.Geometry)Application.Current.FindResource("Icon." + name),
             Stroke = Brushes.Gray,
             StrokeThickness = 1.5,
             StrokeStartLineCap = PenLineCap.Round,
