@@ -19,6 +19,21 @@ public partial class App : Application
         Instance.Configure(e.Args);
         L.Init(SettingsStore.Default.App.Language);
         StartupFiles = Instance.FileArguments(e.Args);
+        if (Instance.IsManager)
+        {
+            // One manager at a time; a second one brings the first forward.
+            var manager = FileLock.ManagerPath(Engine.DataDir);
+            _lock = FileLock.TryAcquire(manager, TimeSpan.Zero);
+            if (_lock is null)
+            {
+                AppLauncher.BringForward(FileLock.Holder(manager));
+                Shutdown();
+                return;
+            }
+            MainWindow = new ManagerWindow();
+            MainWindow.Show();
+            return;
+        }
         var path = FileLock.PathFor(Instance.CurrentId, Engine.DataDir);
         // A restart waits for the run it replaces to let go; any other run gives way to the one
         // already open.
