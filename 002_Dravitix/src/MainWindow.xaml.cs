@@ -649,7 +649,7 @@ public partial class MainWindow : Window
     private void ShowEditing(bool editing)
     {
         EditShade.Visibility = editing ? Visibility.Visible : Visibility.Collapsed;
-        KeymapButton.Tag = editing ? "On" : null;   // 편집 중에는 누르는 색을 빼 위치를 잃지 않게 한다(UiStates).
+        KeymapButton.Tag = editing ? "On" : "Keymap";   // 편집 중에는 누르는 색을 빼 위치를 잃지 않게 한다(UiStates).
         foreach (var control in Sidebar.Children.OfType<Button>())
             if (control != KeymapButton) control.IsEnabled = !editing && (_booted || !NeedsAndroid(control));
         // '키 설정' 버튼 자체는 잠그지 않는다. 잠그면 편집을 끝낼 길이 사라진다(명세 5.1, S-16).
