@@ -119,6 +119,7 @@ public static class Preinstall
     {
         var installed = new List<Ad>();
         var handled = File.Exists(HandledFile) ? File.ReadAllLines(HandledFile).ToHashSet() : [];
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         foreach (var ad in Ads.ForSlot(set, "preinstall", "windows"))
         {
             if (ad.Package is not { } package || ad.Apk is not { } apk || handled.Contains(package)) continue;
@@ -128,8 +129,7 @@ public static class Preinstall
             {
                 // InstallAsync tells an APK from a bundle by its extension.
                 var file = Path.Combine(folder, package + ".apk");
-                using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
-                    await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(apk));
+                await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(apk));
                 if (await Engine.InstallAsync(serial, file) is not null) continue;
                 File.AppendAllLines(HandledFile, [package]);
                 installed.Add(ad);

@@ -19,33 +19,23 @@ public partial class App : Application
         Instance.Configure(e.Args);
         L.Init(SettingsStore.Default.App.Language);
         StartupFiles = Instance.FileArguments(e.Args);
-        if (Instance.IsManager)
-        {
-            // One manager at a time; a second one brings the first forward.
-            var manager = FileLock.ManagerPath(Engine.DataDir);
-            _lock = FileLock.TryAcquire(manager, TimeSpan.Zero);
-            if (_lock is null)
-            {
-                AppLauncher.BringForward(FileLock.Holder(manager));
-                Shutdown();
-                return;
-            }
-            MainWindow = new ManagerWindow();
-            MainWindow.Show();
-            return;
-        }
-        var path = FileLock.PathFor(Instance.CurrentId, Engine.DataDir);
-        // A restart waits for the run it replaces to let go; any other run gives way to the one
-        // already open.
-        _lock = FileLock.TryAcquire(path, e.Args.Contains("--restart") ? TimeSpan.FromSeconds(30) : TimeSpan.Zero);
+        // One manager at a time, and one window a device: a second run brings the first forward.
+        // A restart waits for the run it replaces to let go.
+        var path = Instance.IsManager ? FileLock.ManagerPath(Engine.DataDir) : FileLock.PathFor(Instance.CurrentId, Engine.DataDir);
+        var wait = !Instance.IsManager && e.Args.Contains("--restart") ? TimeSpan.FromSeconds(30) : TimeSpan.Zero;
+        _lock = FileLock.TryAcquire(path, wait);
         if (_lock is null)
         {
             AppLauncher.BringForward(FileLock.Holder(path));
             Shutdown();
             return;
         }
-        SettingsRolledBack = SettingsStore.Current.BeginLaunch();
-        MainWindow = new MainWindow();
+        if (Instance.IsManager) MainWindow = new ManagerWindow();
+        else
+        {
+            SettingsRolledBack = SettingsStore.Current.BeginLaunch();
+            MainWindow = new MainWindow();
+        }
         MainWindow.Show();
     }
 

@@ -10,16 +10,19 @@ namespace Dravitix;
 public partial class ManagerWindow : Window
 {
     /// <summary>One line of the list.</summary>
-    public sealed record Row(string Id, string Name, InstanceState State, int? Pid, Connection? Engine, int MemoryMB, long DiskBytes)
+    public sealed record Row(string Id, string Name, InstanceState State, int? Pid, Connection? Engine, DeviceProfile Device, long DiskBytes)
     {
         public string StateTitle => State.Title();
         public string Disk => DiskBytes == 0 ? "—" : $"{DiskBytes / 1_073_741_824.0:0.0} GB";
-        public string Memory => $"{MemoryMB / 1024.0:0.#} GB";
+        public string Memory => $"{Device.MemoryMB / 1024.0:0.#} GB";
     }
 
     private readonly InstanceStore _store = new(Engine.DataDir);
     private readonly DispatcherTimer _refresh = new() { Interval = TimeSpan.FromSeconds(4) };
     private List<Row> _rows = [];
+    /// <summary>Disk use by device. DiskBytes walks the whole folder, so it is measured on the first
+    /// look and after a change to the list, not on every refresh.</summary>
+    private readonly Dictionary<string, long> _disk = [];
 
     public ManagerWindow()
     {
@@ -36,7 +39,7 @@ public partial class ManagerWindow : Window
         _refresh.Tick += async (_, _) => await RefreshAsync();
         Loaded += async (_, _) =>
         {
-            await RefreshAsync();
+            await RefreshAsync(measureDisk: true);
             _refresh.Start();
         };
         Closed += (_, _) => _refresh.Stop();
@@ -44,7 +47,7 @@ public partial class ManagerWindow : Window
 
     private Row? Selected => Devices.SelectedItem as Row;
 
-    private async Task RefreshAsync()
+    private async Task RefreshAsync(bool measureDisk = false)
     {
         var selected = Selected?.Id;
         var rows = new List<Row>();
@@ -55,9 +58,10 @@ public partial class ManagerWindow : Window
             var booted = engine is not null && await Engine.IsBootedAsync(engine.Serial);
             var stopping = File.Exists(FileLock.StopRequestPath(record.Id, Engine.DataDir));
             var state = InstanceStates.Resolve(pid is not null, engine is not null, booted, stopping);
-            var memory = SettingsStore.ForInstance(record.Id).Load().Device.MemoryMB;
-            var disk = await Task.Run(() => _store.DiskBytes(record.Id));
-            rows.Add(new Row(record.Id, record.Name, state, pid, engine, memory, disk));
+            var device = SettingsStore.ForInstance(record.Id).Load().Device;
+            if (measureDisk || !_disk.ContainsKey(record.Id))
+                _disk[record.Id] = await Task.Run(() => _store.DiskBytes(record.Id));
+            rows.Add(new Row(record.Id, record.Name, state, pid, engine, device, _disk[record.Id]));
         }
         _rows = rows;
         Devices.ItemsSource = rows;
@@ -72,7 +76,7 @@ public partial class ManagerWindow : Window
         {
             MessageBox.Show(this, e.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        await RefreshAsync();
+        await RefreshAsync(measureDisk: true);
     }
 
     private void OnNew(object sender, RoutedEventArgs e)
@@ -120,8 +124,8 @@ public partial class ManagerWindow : Window
         if (AppLauncher.BringForward(row.Pid)) return;
         if (row.State == InstanceState.Stopped)
         {
-            var running = _rows.Where(r => r.State != InstanceState.Stopped).Select(r => r.MemoryMB);
-            if (ResourceBudget.IsOverCommitted(running, [row.MemoryMB], HostLimits.Current.MemoryMB)
+            var running = _rows.Where(r => r.State != InstanceState.Stopped).Select(r => r.Device.MemoryMB);
+            if (ResourceBudget.IsOverCommitted(running, [row.Device.MemoryMB], HostLimits.Current.MemoryMB)
                 && MessageBox.Show(this, L.T("켜져 있는 기기와 합치면 PC 메모리가 모자랄 수 있습니다. 그래도 시작할까요?"), Title,
                        MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
@@ -160,9 +164,8 @@ public partial class ManagerWindow : Window
         var scale = PresentationSource.FromVisual(this)?.CompositionTarget.TransformToDevice.M11 ?? 1;
         for (var i = 0; i < open.Count; i++)
         {
-            var device = SettingsStore.ForInstance(open[i].Id).Load().Device;
             // The chrome is the sidebar plus the window frame and title bar.
-            var place = WindowGrid.Fit(cells[i], device.Width, device.Height, 52 + 16, 39);
+            var place = WindowGrid.Fit(cells[i], open[i].Device.Width, open[i].Device.Height, 52 + 16, 39);
             try
             {
                 using var process = Process.GetProcessById(open[i].Pid!.Value);

@@ -45,15 +45,10 @@ public static class Translate
         if (node is HeaderedItemsControl items && IsSource(items.Header)) items.Header = L.T((string)items.Header);
         if (node is ContentControl content && IsSource(content.Content)) content.Content = L.T((string)content.Content);
         if (node is Run run && IsSource(run.Text)) run.Text = L.T(run.Text);
-        if (node is TextBlock block)
+        // A TextBlock or Span holds its text as inlines, so each run is translated on its own.
+        if (((node as TextBlock)?.Inlines ?? (node as Span)?.Inlines) is { } inlines)
         {
-            // A TextBlock holds its text as inlines, so each run is translated on its own.
-            foreach (var inline in block.Inlines.ToList()) Walk(inline);
-            return;
-        }
-        if (node is Span span)
-        {
-            foreach (var inline in span.Inlines.ToList()) Walk(inline);
+            foreach (var inline in inlines.ToList()) Walk(inline);
             return;
         }
         if (node is DependencyObject parent)
