@@ -205,6 +205,8 @@ public sealed class InstanceStore
             // 폴더를 먼저 옮기고 .ini를 쓴다.
             Directory.Move(staging, AvdDir(newId));
             File.WriteAllText(AvdIni(newId), $"avd.ini.encoding=UTF-8\npath={AvdDir(newId)}\ntarget=android-36\n");
+            // The device settings go along, or the first start rebuilds the clone from the standard profile.
+            new SettingsStore(SettingsStore.PathFor(newId, dir)).Save(new SettingsStore(SettingsStore.PathFor(sourceId, dir)).Load());
 
             // The name is made unique only now, after copying, against the list as it stands at
             // this point.

@@ -141,7 +141,7 @@ public static class Updater
         // <work>/new is the folder to copy and must outlive this process, so the script is too.
         // PrepareAsync picks its own suffix, so the parent is found by prefix; stopping the march
         // at the filesystem root would remove it.
-        var work = Path.GetDirectoryName(Path.GetDirectoryName(fresh));
+        var work = Path.GetDirectoryName(fresh);
         // Climbs from the parent of new until a folder carries the aircade-update- prefix.
         // GetDirectoryName returns null past the root, so no match leaves work null and the script
         // deletes nothing.

@@ -80,6 +80,8 @@ public partial class MainWindow : Window
         ApplyPreferences();
         StartFpsCounter();
         Screen.Source = _bitmap;
+        Screen.Width = Engine.Width;
+        Screen.Height = Engine.Height;
         PreviewKeyDown += OnKeyDown;
         PreviewKeyUp += OnKeyUp;
         Activated += (_, _) => { if (_recorder is null) Title = BaseTitle; };   // 녹화 중 표기는 보존(명세 5.9)

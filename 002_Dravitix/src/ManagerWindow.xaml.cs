@@ -56,6 +56,8 @@ public partial class ManagerWindow : Window
             var pid = FileLock.Holder(FileLock.PathFor(record.Id, Engine.DataDir));
             var engine = Engine.RunningConnection(record.Id);
             var booted = engine is not null && await Engine.IsBootedAsync(engine.Serial);
+            // A request no window or engine is left to take would keep the device Stopping for good.
+            if (pid is null && engine is null) FileLock.TakeStopRequest(record.Id, Engine.DataDir);
             var stopping = File.Exists(FileLock.StopRequestPath(record.Id, Engine.DataDir));
             var state = InstanceStates.Resolve(pid is not null, engine is not null, booted, stopping);
             var device = SettingsStore.ForInstance(record.Id).Load().Device;

@@ -95,7 +95,12 @@ public class SystemTests
         File.WriteAllText(Path.Combine(avd, "config.ini"), "AvdId=dravitix-2\navd.ini.displayname=Phone\nhw.ramSize=2048\n");
         File.WriteAllText(Path.Combine(avd, "hardware-qemu.ini"), "");
         File.WriteAllText(Path.Combine(avd, "multiinstance.lock"), "");
+        var source = new SettingsStore(SettingsStore.PathFor(phone.Id, store.DataDir));
+        source.Save(new EngineSettings(new DeviceProfile(2, 2048, 960, 540, 240, 30), GraphicsMode.Automatic, true));
         var copy = store.Clone(phone.Id, "Copy");
+        var cloned = new SettingsStore(SettingsStore.PathFor(copy.Id, store.DataDir)).Load();
+        Assert.Equal((960, 540), (cloned.Device.Width, cloned.Device.Height));
+        Assert.Equal(source.Load(), cloned);
         Assert.Equal("dravitix-4", copy.Id);
         Assert.Equal(["config.ini"], Directory.GetFiles(store.AvdDir(copy.Id)).Select(Path.GetFileName));
         Assert.Equal("AvdId=dravitix-4\navd.ini.displayname=Copy\nhw.ramSize=2048\n", File.ReadAllText(Path.Combine(store.AvdDir(copy.Id), "config.ini")));
