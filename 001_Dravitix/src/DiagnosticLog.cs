@@ -17,7 +17,7 @@ public static partial class DiagnosticLog {
             ? text.Replace(home, "~", System.StringComparison.OrdinalIgnoreCase) : text;
         s = Email().Replace(s, "<이메일>");
         // Keeping groups 1 and 2 leaves the key and its separator, so "token=abc" becomes
-        // "token=<지움>".
+        // "token=<지움>"; a "Bearer" scheme word after the key goes with the value.
         s = Secret().Replace(s, "$1$2<지움>");
         s = Mac().Replace(s, "<장치주소>");
         s = Ip().Replace(s, "<IP>");
@@ -45,9 +45,9 @@ public static partial class DiagnosticLog {
 
     [GeneratedRegex(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}")]
     private static partial Regex Email();
-    [GeneratedRegex(@"(?i)(token|authorization|bearer|password|secret)([=: ]+)[^\s""',]+")]
+    [GeneratedRegex(@"(?i)(token|authorization|bearer|password|secret)([=: ]+)(?:bearer\s+)?[^\s""',]+")]
     private static partial Regex Secret();
-    [GeneratedRegex(@"\b(?:[0-9A-Fa-f]{2}:){5}[0-9A-Fa-f]{2}\b")]
+    [GeneratedRegex(@"\b(?:[0-9A-Fa-f]{2}[:-]){5}[0-9A-Fa-f]{2}\b")]
     private static partial Regex Mac();
     [GeneratedRegex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b")]
     private static partial Regex Ip();

@@ -643,6 +643,7 @@ public static partial class Engine
 
   private static FileLock? _portLock;
   private static FileLock? _consoleLock;
+  private static TextWriter? _log;
   private static Process Start()
   {
     Directory.CreateDirectory(DataDir);
@@ -684,8 +685,9 @@ public static partial class Engine
     info.Environment["ANDROID_AVD_HOME"] = AvdHome;
     var process = Process.Start(info) ?? throw new InvalidOperationException(L.T("안드로이드를 시작하지 못했습니다."));
     // Shared between the two output handlers, which otherwise race over who
-    // writes each line.
-    var log = TextWriter.Synchronized(
+    // writes each line. The previous start's writer is closed first, so a retry can open the log again.
+    _log?.Dispose();
+    var log = _log = TextWriter.Synchronized(
         new StreamWriter(LogPath, append: false) { AutoFlush = true });
     // e.Data is null once the stream ends, and that final event is not written to the log.
     process.OutputDataReceived += (_, e) => { if (e.Data is not null) log.WriteLine(e.Data); };

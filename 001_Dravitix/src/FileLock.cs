@@ -62,7 +62,7 @@ public sealed class FileLock : IDisposable
                 // A failure to write the pid does not fail the lock; Holder then returns null or a
                 // stale pid.
                 try { File.WriteAllText(PidPath(path), Environment.ProcessId.ToString()); }
-                catch (IOException) { }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
                 return new FileLock(stream);
             }
             catch (IOException) { }

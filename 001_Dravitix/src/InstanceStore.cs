@@ -221,6 +221,15 @@ public sealed class InstanceStore
                 Directory.Delete(staging, recursive: true);
             }
 
+            // Once the folder has moved, NextId made sure it is this clone's own, so it goes with
+            // its .ini and settings and no unrecorded device stays behind.
+            if (Directory.Exists(AvdDir(newId)))
+            {
+                Directory.Delete(AvdDir(newId), recursive: true);
+                File.Delete(AvdIni(newId));
+                File.Delete(SettingsStore.PathFor(newId, dir));
+            }
+
             throw;
         }
     }

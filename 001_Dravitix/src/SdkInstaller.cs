@@ -148,9 +148,11 @@ public sealed class SdkInstaller(HttpClient http, string sdkRoot)
                 onProgress(have);
             }
         }
-        await using var check = File.OpenRead(part);
-        // The hash covers the whole .part file, including bytes resumed from an earlier run.
-        string actual = Convert.ToHexString(await SHA1.HashDataAsync(check, cancel)).ToLowerInvariant();
+        string actual;
+        // The hash covers the whole .part file, including bytes resumed from an earlier run. The
+        // stream is closed before the file is deleted or moved.
+        await using (var check = File.OpenRead(part))
+            actual = Convert.ToHexString(await SHA1.HashDataAsync(check, cancel)).ToLowerInvariant();
         if (actual != package.Sha1.ToLowerInvariant())
         {
             File.Delete(part);   // 다시 내려받도록 지운다

@@ -128,6 +128,9 @@ public static class Updater
     /// writer must be gone first.</summary>
     public static string Script(string fresh, string install, int pid, string work) => string.Join("\r\n",
         "@echo off",
+        // cmd reads the lines after this one as UTF-8, as Launch writes them, so a path with
+        // non-ASCII characters such as a Korean user name stays intact.
+        "chcp 65001 >nul",
         ":wait",
         $"tasklist /FI \"PID eq {pid}\" 2>nul | find \"{pid}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)",
         // Retry, not abort: an A/V scan or an indexer may hold a DLL for a few seconds after the
@@ -142,7 +145,7 @@ public static class Updater
         // PrepareAsync picks its own suffix, so the parent is found by prefix; stopping the march
         // at the filesystem root would remove it.
         var work = Path.GetDirectoryName(fresh);
-        // Climbs from the parent of new until a folder carries the aircade-update- prefix.
+        // Climbs from the parent of the prepared folder until one carries the aircade-update- prefix.
         // GetDirectoryName returns null past the root, so no match leaves work null and the script
         // deletes nothing.
         while (!string.IsNullOrEmpty(work) && !Path.GetFileName(work).StartsWith("aircade-update-", StringComparison.Ordinal))
@@ -150,7 +153,7 @@ public static class Updater
         // The script sits in the temp root, not inside the work folder, so its final rmdir does
         // not delete the batch file cmd is still reading.
         var script = Path.Combine(Path.GetTempPath(), $"aircade-update-{Guid.NewGuid():N}.cmd");
-        File.WriteAllText(script, Script(fresh, install, Environment.ProcessId, work ?? ""), System.Text.Encoding.ASCII);
+        File.WriteAllText(script, Script(fresh, install, Environment.ProcessId, work ?? ""), new System.Text.UTF8Encoding(false));
         Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
         { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
     }

@@ -117,10 +117,11 @@ public sealed class SplashAd : Grid
         _icon.Source = AdCard.LoadImage(ad.Icon);
         _image.Source = AdCard.LoadImage(ad.Image);
         string? hex = ad.Color;
-        // A missing colour falls back to the dark default; an unparsable string throws from
-        // ColorConverter rather than falling back.
-        Background = new SolidColorBrush(hex is not null
-            && ColorConverter.ConvertFromString(hex) is Color c ? c : Color.FromRgb(0x17, 0x18, 0x1B));
+        // A missing, empty or unparsable colour falls back to the dark default.
+        Color color = Color.FromRgb(0x17, 0x18, 0x1B);
+        try { if (hex is not null && ColorConverter.ConvertFromString(hex) is Color c) color = c; }
+        catch (FormatException) { }
+        Background = new SolidColorBrush(color);
         // Layout depends on whether an image is set, so it is redone for each ad, not only on
         // resize.
         Arrange();

@@ -17,6 +17,12 @@ public class ManagerRulesTests
         }
         Assert.False(FileLock.IsHeld(path));
         Assert.Null(FileLock.Holder(path));
+        // A pid file that can't be written leaves the lock taken, and released once disposed.
+        var unwritable = FileLock.PathFor("dravitix-3", dataDir);
+        Directory.CreateDirectory(FileLock.PidPath(unwritable));
+        using (var held = FileLock.TryAcquire(unwritable))
+            Assert.NotNull(held);
+        Assert.False(FileLock.IsHeld(unwritable));
 
         Assert.False(FileLock.TakeStopRequest("dravitix-2", dataDir));
         File.WriteAllText(FileLock.StopRequestPath("dravitix-2", dataDir), "");

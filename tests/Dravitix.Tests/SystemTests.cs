@@ -40,6 +40,8 @@ public class SystemTests
             home: "/home/bob", user: "bob");
         Assert.Equal("~/x token=<지움> mail <이메일> at <IP> <장치주소> by <사용자>, al", masked);
         Assert.Equal("al here", DiagnosticLog.Mask("al here", home: "", user: "al"));
+        Assert.Equal("Authorization: <지움> from <장치주소>",
+            DiagnosticLog.Mask("Authorization: Bearer abc123 from AA-BB-CC-DD-EE-FF", home: "", user: "al"));
     }
 
     [Fact]
