@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         Screen.Height = Engine.Height;
         PreviewKeyDown += OnKeyDown;
         PreviewKeyUp += OnKeyUp;
-        Activated += (_, _) => { if (_recorder is null) Title = BaseTitle; };   // 녹화 중 표기는 보존(명세 5.9)
+        Activated += (_, _) => { if (_recorder is null) Title = BaseTitle; };   // 녹화 중 표기는 보존
         Deactivated += (_, _) => { UnlockMouse(); ReleaseHeldKeys(); };
         StateChanged += (_, _) => ApplyPowerSaving();
         Closed += (_, _) => _gamepad?.Dispose();
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             _stopped = true;
             SettingsStore.Current.SuspendTrial();   // 다음 실행이 먼저 확정할 기회를 준다.
             SaveWindowBounds();
-            // 녹화는 여기서 끝낸다(명세 6.1). 안드로이드를 멈추기 전에 마쳐야 한다.
+            // 녹화는 여기서 끝낸다. 안드로이드를 멈추기 전에 마쳐야 한다.
             var recording = _recorder;
             if (recording is not null) await recording.StopAsync();
             Hide();
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            // 다시 실행했을 때 선택 창으로 돌아가지 않도록, 이미 켜져 있으면 그 기기에 붙는다(명세 3.3).
+            // 다시 실행했을 때 선택 창으로 돌아가지 않도록, 이미 켜져 있으면 그 기기에 붙는다.
             var connection = Engine.RunningConnection();
             if (connection is null)
             {
@@ -162,15 +162,15 @@ public partial class MainWindow : Window
             }
             else if (Engine.FindSdk() is { } foundSdk)
             {
-                // 이미 켜진 기기에 붙을 때에도 같은 SDK 를 써야 이미지·스냅숏의 짝이 맞는다(명세 3.7).
+                // 이미 켜진 기기에 붙을 때에도 같은 SDK 를 써야 이미지·스냅숏의 짝이 맞는다.
                 Engine.SdkRoot = foundSdk;
             }
             _connection = connection;
-            Engine.WatchForAppExit(connection.Pid);   // 기기를 멈추는 경로와 무관하게 설정을 정산(명세 10.4)
+            Engine.WatchForAppExit(connection.Pid);   // 기기를 멈추는 경로와 무관하게 설정을 정산
             _ = Task.Run(() => KeepConnectedAsync(connection));
             var limit = SettingsStore.Current.TrialActive ? TimeSpan.FromSeconds(240) : (TimeSpan?)null;
             await Engine.WaitForBootAsync(connection, _closing.Token, limit);
-            // 한 번이라도 정상 시작했으면 예약을 내리고 체험 문구를 지운다(명세 10.3).
+            // 한 번이라도 정상 시작했으면 예약을 내리고 체험 문구를 지운다.
             SettingsStore.Current.ConfirmTrial();
             Cover.Visibility = Visibility.Collapsed;
             _booted = true;
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) { }
         catch (Exception error) when (error is InvalidOperationException or IOException or HttpRequestException or InvalidDataException)
         {
-            // 검증한 SDK 로 시작하지 못한 것이므로, 이전 설정으로 되돌려 다음 실행은 반드시 설치한 SDK 로 시작한다(명세 3.7).
+            // 검증한 SDK 로 시작하지 못한 것이므로, 이전 설정으로 되돌려 다음 실행은 반드시 설치한 SDK 로 시작한다.
             if (SettingsStore.Current.Rollback())
             {
                 ShowRollbackNotice();
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         Height = Math.Round(Engine.Height * scale) + reserved;
     }
 
-    // 되살아난 이유가 실패가 아니었는데, 실패한 것처럼 말하지 않는다(명세 10.4).
+    // 되살아난 이유가 실패가 아니었는데, 실패한 것처럼 말하지 않는다.
     private static void ShowRollbackNotice()
         => MessageBox.Show(L.T("새 설정으로 시작하지 못해 이전 설정으로 되돌렸습니다."), "Aircade");
 
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         Progress.IsIndeterminate = true;
         Status.Text = L.T("새 설정으로 다시 시작하는 중…");
         StatusDetail.Visibility = Visibility.Collapsed;
-        // 화면에서 고른 것이 최종 설정이다. 중복 대화상자 없이 바로 적용한다(명세 10.2).
+        // 화면에서 고른 것이 최종 설정이다. 중복 대화상자 없이 바로 적용한다.
         if (window.ChosenLocale is { } choice)
         {
             if (connection is null) SettingsStore.Current.PendingLocale = choice;   // 기기가 없으니 다음 부팅에 넘긴다
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
         }
         if (window.ChosenStorage is { } storage)
         {
-            // 저장 공간은 기기를 만들 때만 정해진다(명세 3.9). 붙어 있는 인스턴스를 쓰지 않도록 먼저 세우고,
+            // 저장 공간은 기기를 만들 때만 정해진다. 붙어 있는 인스턴스를 쓰지 않도록 먼저 세우고,
             // 점유 파일을 확인한 뒤 규격을 비우는 표시를 새긴다.
             var running = _connection ?? Engine.RunningConnection();
             if (running is not null) await Engine.StopAsync(running);
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
             catch (IOException) { /* 설정창에서 이미 확인했다. */ }
             SettingsStore.Current.WipeOnNextStart = true;
         }
-        // 재시작하기 전에 시도 중으로 적어 둔다. 여기에 크래시가 나도 다음 실행이 걷어낸다(명세 10.3).
+        // 재시작하기 전에 시도 중으로 적어 둔다. 여기에 크래시가 나도 다음 실행이 걷어낸다.
         SettingsStore.Current.BeginTrial(chosen);
         await RestartAppAsync();
     }
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         var running = _connection ?? Engine.RunningConnection();
         if (running is not null) await Engine.StopAsync(running);
         _connection = null;
-        // 저장 공간은 기기를 만들 때만 정해진다(명세 3.9).
+        // 저장 공간은 기기를 만들 때만 정해진다.
         try { Engine.SetStorageForWipe(storageGB); }
         catch (IOException) { /* 설정창에서 이미 확인했다. */ }
         SettingsStore.Current.WipeOnNextStart = true;
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
 
     private async Task<string> InstallSdkAsync()
     {
-        // 명세 3.8: 이 앱이 깐 SDK 만 쓴다.
+        // 이 앱이 깐 SDK 만 쓴다.
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         var installer = new SdkInstaller(http, Engine.OwnSdk);
         Status.Text = L.T("설치할 파일을 확인하는 중…");
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         var plan = await installer.PlanAsync(_closing.Token);
         var total = plan.Sum(item => item.package.Size);   // 받을 용량
         var drive = new DriveInfo(System.IO.Path.GetPathRoot(Engine.OwnSdk)!);
-        // SDK 는 Debug·임시 파일 때문에 패키지 안의 용량보다 많이 차지한다. 기본 공간까지 잡아 계산한다(명세 3.2).
+        // SDK 는 Debug·임시 파일 때문에 패키지 안의 용량보다 많이 차지한다. 기본 공간까지 잡아 계산한다.
         const long headroom = 15L << 30;
         if (drive.AvailableFreeSpace < total * 3 + headroom)
             throw new IOException(L.F($"디스크 공간이 부족합니다. {drive.Name} 드라이브에 {(total * 3 + headroom) / 1024 / 1024 / 1024}GB 이상 필요합니다."));
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
 
     private async Task KeepConnectedAsync(Connection connection)
     {
-        // 부팅이 끝난 뒤의 단절은 스트림이 새로 맺는다(명세 4.7).
+        // 부팅이 끝난 뒤의 단절은 스트림이 새로 맺는다.
         while (!_closing.IsCancellationRequested)
         {
             try
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
 
     private Task ShowFrameAsync(Google.Protobuf.ByteString pixels)
     {
-        // 모자란 프레임과 프레임 게이트가 거른 프레임은 그리지 않는다(명세 4.5).
+        // 모자란 프레임과 프레임 게이트가 거른 프레임은 그리지 않는다.
         if (pixels.Length < _pixels.Length || !_gate.ShouldDraw()) return Task.CompletedTask;
         pixels.CopyTo(_pixels, 0);
         return Dispatcher.InvokeAsync(() => _bitmap.WritePixels(new Int32Rect(0, 0, Engine.Width, Engine.Height), _pixels, Engine.Width * 3, 0)).Task;
@@ -390,10 +390,10 @@ public partial class MainWindow : Window
             {
                 ReleaseHeldKeys();   // 이전 앱의 버튼을 놓은 채 두지 않는다
                 _package = package;
-                UnlockMouse();   // 게임이 바뀌면 마우스 잠금을 푼다(명세 10.1)
+                UnlockMouse();   // 게임이 바뀌면 마우스 잠금을 푼다
                 _profile = _keyMaps.ActiveProfile(package);
                 LoadKeyMap(_keyMaps.Load(package, _profile));
-                AdviseCompatibility(package);            // 게임 단위의 고급 설정 제안(명세 5.8)
+                AdviseCompatibility(package);            // 게임 단위의 고급 설정 제안
             }
             await Task.Delay(2_000, _closing.Token);
         }
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 
     private void Send(InputEvent inputEvent) => _input.Writer.TryWrite(inputEvent);
 
-    // 창 좌표를 화면 조각 안의 표시 좌표로 바꾼 뒤 엔진 좌표로 옮긴다(명세 4.10.2).
+    // 창 좌표를 화면 조각 안의 표시 좌표로 바꾼 뒤 엔진 좌표로 옮긴다.
     private (int X, int Y) AndroidPoint(MouseEventArgs e)
     {
         var (x, y) = DisplayPoint(e);
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
     {
         if (_edit != EditStep.Off)
         {
-            // 하나의 상태기계로 처리한다(명세 5.1). '자리', '키'라는 문구가 다시 둘로 갈라지지 않도록.
+            // 하나의 상태기계로 처리한다. '자리', '키'라는 문구가 다시 둘로 갈라지지 않도록.
             if (_edit == EditStep.ChooseSpot)
             {
                 var (editX, editY) = DisplayPoint(e);
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
         }
         if (_mouseLocked)
         {
-            // 창 잠금 중에는 좌클릭이 게임 버튼이다(명세 6.6).
+            // 창 잠금 중에는 좌클릭이 게임 버튼이다.
             External("MouseLeft", down: true);
             return;
         }
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         if (_booted) Send(new InputEvent { WheelEvent = new WheelEvent { Dy = e.Delta } });
     }
 
-    // Alt 조합은 WPF 가 SystemKey 로 돌려 주므로, 가상 키보드 매핑에 쓸 실제 키로 풀어 낸다(명세 4.10.1).
+    // Alt 조합은 WPF 가 SystemKey 로 돌려 주므로, 가상 키보드 매핑에 쓸 실제 키로 풀어 낸다.
     private static Key RealKey(KeyEventArgs e) => e.Key switch
     {
         Key.System => e.SystemKey,
@@ -526,14 +526,14 @@ public partial class MainWindow : Window
             if (!e.IsRepeat) HandleEditKey(key);
             return;
         }
-        // 창 잠금의 풀림 키는 정해서 알려 줘야 한다. 안 그러면 막힌 마우스를 어떻게 되찾는지 알 수 없다(명세 6.6).
+        // 창 잠금의 풀림 키는 정해서 알려 줘야 한다. 안 그러면 막힌 마우스를 어떻게 되찾는지 알 수 없다.
         if (_mouseLocked && key == Key.Escape)
         {
             e.Handled = true;
             UnlockMouse();
             return;
         }
-        // 앱 조작키는 게임 입력보다 먼저 처리한다(명세 5.9).
+        // 앱 조작키는 게임 입력보다 먼저 처리한다.
         if (HandleShortcut(key, e)) return;
         if (!_booted) return;
         e.Handled = true;
@@ -566,13 +566,13 @@ public partial class MainWindow : Window
         Send(new InputEvent { KeyEvent = new KeyboardEvent { CodeType = KeyboardEvent.Types.KeyCodeType.Evdev, EventType = type, KeyCode = code } });
     }
 
-    // 눌린 채 남은 가상 키를 모두 놓는다(명세 4.2).
+    // 눌린 채 남은 가상 키를 모두 놓는다.
     private void ReleaseHeldKeys()
     {
         if (_keyMapper is { } mapper) SendMapped(mapper.ReleaseAll());
     }
 
-    // 창 조작키는 입력 포커스와 무관하게 앱 안에서 동작한다(명세 5.9).
+    // 창 조작키는 입력 포커스와 무관하게 앱 안에서 동작한다.
     private bool HandleShortcut(Key key, KeyEventArgs e)
     {
         var modifiers = Keyboard.Modifiers;
@@ -595,7 +595,7 @@ public partial class MainWindow : Window
         Send(new InputEvent { KeyEvent = new KeyboardEvent { EventType = KeyboardEvent.Types.KeyEventType.Keypress, Key = name } });
     }
 
-    // 볼륨 조작키는 "하드웨어 볼륨 키의 대체" 성격이다(명세 5.3).
+    // 볼륨 조작키는 "하드웨어 볼륨 키의 대체" 성격이다.
     private async void PressEvdev(int code)
     {
         if (!_booted) return;
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
     private static InputEvent Evdev(KeyboardEvent.Types.KeyEventType type, int code)
         => new() { KeyEvent = new KeyboardEvent { CodeType = KeyboardEvent.Types.KeyCodeType.Evdev, EventType = type, KeyCode = code } };
 
-    // 진단 정보를 보내기 전에 사용자에게 먼저 보인다(명세 4.1, 0.2). 그래픽은 엔진 정보에서 얻는다.
+    // 진단 정보를 보내기 전에 사용자에게 먼저 보인다. 그래픽은 엔진 정보에서 얻는다.
     private async void OnReportProblem(object sender, RoutedEventArgs e)
     {
         var graphics = _connection is not null && _booted
@@ -647,17 +647,17 @@ public partial class MainWindow : Window
         ShowEditHint();
     }
 
-    // '키 설정' 버튼만 살아 있고 나머지는 어둡게 내려앉는다(명세 5.1, S-07).
+    // '키 설정' 버튼만 살아 있고 나머지는 어둡게 내려앉는다.
     private void ShowEditing(bool editing)
     {
         EditShade.Visibility = editing ? Visibility.Visible : Visibility.Collapsed;
-        KeymapButton.Tag = editing ? "On" : "Keymap";   // 편집 중에는 누르는 색을 빼 위치를 잃지 않게 한다(UiStates).
+        KeymapButton.Tag = editing ? "On" : "Keymap";   // 편집 중에는 누르는 색을 빼 위치를 잃지 않게 한다.
         foreach (var control in Sidebar.Children.OfType<Button>())
             if (control != KeymapButton) control.IsEnabled = !editing && (_booted || !NeedsAndroid(control));
-        // '키 설정' 버튼 자체는 잠그지 않는다. 잠그면 편집을 끝낼 길이 사라진다(명세 5.1, S-16).
+        // '키 설정' 버튼 자체는 잠그지 않는다. 잠그면 편집을 끝낼 길이 사라진다.
     }
 
-    // 부팅 전에는 사이드바가 버튼을 그리지만 누를 수는 없어야 한다(AGENTS.md §4). 기기를 건드리는 버튼만 행으로 지정해 둔다.
+    // 부팅 전에는 사이드바가 버튼을 그리지만 누를 수는 없어야 한다. 기기를 건드리는 버튼만 행으로 지정해 둔다.
     private static bool NeedsAndroid(Button button) => Grid.GetRow(button) switch
     {
         0 or 1 or 2 or 4 or 5 or 6 or 8 => true,   // 뒤로·홈·앱 전환·키 설정·스크린샷·회전·소리
@@ -694,7 +694,7 @@ public partial class MainWindow : Window
     private void AssignKey(string name)
     {
         if (_edit != EditStep.ChooseKey || _keyMap is null) return;
-        // WASD 는 한 키를 누르면 묶음이 생긴다(명세 5.2). 이동은 단발 탭으로 놓치기 쉬우니 네 키를 한 묶음으로 둔다.
+        // WASD 는 한 키를 누르면 묶음이 생긴다. 이동은 단발 탭으로 놓치기 쉬우니 네 키를 한 묶음으로 둔다.
         var wanted = name == "W" ? new[] { "W", "A", "S", "D" } : [name];
         _keyMap.Bindings.RemoveAll(b => wanted.Any(b.Uses));
         _keyMap.Bindings.Add(name == "W"
@@ -719,7 +719,7 @@ public partial class MainWindow : Window
         }
         if (_edit == EditStep.ChooseKey && _keyMap is not null)
         {
-            _keyMap.Bindings.RemoveAll(b => b.Type == "look");   // 시점 영역은 하나뿐(명세 5.2)
+            _keyMap.Bindings.RemoveAll(b => b.Type == "look");   // 시점 영역은 하나뿐
             _keyMap.Bindings.Add(new KeyBinding { Type = "look", X = _editSpot.X, Y = _editSpot.Y, Radius = 0.3 });
             _edit = EditStep.ChooseSpot;
             ShowEditHint();
@@ -784,13 +784,13 @@ public partial class MainWindow : Window
     private void OnVolumeUp(object sender, RoutedEventArgs e) => PressEvdev(115);    // KEY_VOLUMEUP
     private void OnVolumeDown(object sender, RoutedEventArgs e) => PressEvdev(114);  // KEY_VOLUMEDOWN
 
-    // 스크린샷은 설정의 저장 폴더로 보내고 소리로 알린다(명세 4.13).
+    // 스크린샷은 설정의 저장 폴더로 보내고 소리로 알린다.
     private void OnScreenshot(object sender, RoutedEventArgs e)
     {
         if (!_booted) return;
         var path = System.IO.Path.Combine(_prefs.EffectiveSaveFolder,
             $"Aircade {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
-        // 보이는 화면과 저장본을 같게 한다(명세 5.3). 회전한 화면은 보이는 방향으로 돌려 저장한다.
+        // 보이는 화면과 저장본을 같게 한다. 회전한 화면은 보이는 방향으로 돌려 저장한다.
         BitmapSource source = _geometry.Rotated
             ? new TransformedBitmap(_bitmap, new RotateTransform(-90))
             : _bitmap;
@@ -801,7 +801,7 @@ public partial class MainWindow : Window
         System.Media.SystemSounds.Asterisk.Play();
     }
 
-    // 전체 화면은 창을 숨기지 않고 테두리만 없앤다(명세 5.9).
+    // 전체 화면은 창을 숨기지 않고 테두리만 없앤다.
     private void OnFullScreen(object sender, RoutedEventArgs e)
     {
         _fullScreen = !_fullScreen;
@@ -1532,7 +1532,7 @@ public partial class MainWindow : Window
         Height = height;
     }
 
-    // 가로세로 비율을 끝까지 유지(명세 5.9): 한 변을 바꾸면 다른 변을 비율에 맞춰 바꾼다.
+    // 가로세로 비율을 끝까지 유지: 한 변을 바꾸면 다른 변을 비율에 맞춰 바꾼다.
     private const int WmSizing = 532;
 
     private nint KeepAspectRatio(nint handle, int message, nint wParam, nint lParam, ref bool handled)
@@ -1545,7 +1545,7 @@ public partial class MainWindow : Window
         var chrome = outer.Right - outer.Left - client.Right;
         var reserved = outer.Bottom - outer.Top - client.Bottom;
         int sidebar = (int)(SidebarWidth * VisualTreeHelper.GetDpi(this).DpiScaleX);
-        if (edge is 3 or 6)   // 위·아래 끝에서 끄는 경우 → 높이 기준으로 너비를 맞춘다(명세 4.10.2).
+        if (edge is 3 or 6)   // 위·아래 끝에서 끄는 경우 → 높이 기준으로 너비를 맞춘다.
         {
             var height = rect.Bottom - rect.Top - reserved;
             rect.Right = rect.Left + height * _geometry.DisplayWidth / _geometry.DisplayHeight + sidebar + chrome;

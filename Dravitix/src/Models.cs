@@ -112,10 +112,6 @@ public sealed class ScreenRecorder
     }
 }
 
-// ---------------------------------------------------------------------
-// GEOMETRY, PREFERENCES, SCHEDULING
-// ---------------------------------------------------------------------
-
 /// <summary>A connection to a running device: process, gRPC port, token and serial.</summary>
 public sealed record Connection(int Pid, int GrpcPort, string Token, string Serial);
 
