@@ -49,16 +49,16 @@ public sealed class AdCard : Border
         _body = new() { TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis };
         _cta = new();
         _style = style;
-        Brush cT, cB;
-        if (style == Kind.Promo) { Background = Res("Overlay.Toast"); BorderBrush = Res("Overlay.Border"); cT = Res("Text.Primary"); cB = Res("Text.Secondary"); }
-        else if (light) { Background = Brushes.White; BorderBrush = new SolidColorBrush(Color.FromRgb(228, 228, 224)); cT = new SolidColorBrush(Color.FromRgb(23, 24, 26)); cB = new SolidColorBrush(Color.FromRgb(91, 95, 102)); }
-        else { Background = Res("Surface1"); BorderBrush = Res("Divider"); cT = Res("Text.Primary"); cB = Res("Text.Secondary"); }
+        Brush titleBrush, bodyBrush;
+        if (style == Kind.Promo) { Background = Res("Overlay.Toast"); BorderBrush = Res("Overlay.Border"); titleBrush = Res("Text.Primary"); bodyBrush = Res("Text.Secondary"); }
+        else if (light) { Background = Brushes.White; BorderBrush = new SolidColorBrush(Color.FromRgb(228, 228, 224)); titleBrush = new SolidColorBrush(Color.FromRgb(23, 24, 26)); bodyBrush = new SolidColorBrush(Color.FromRgb(91, 95, 102)); }
+        else { Background = Res("Surface1"); BorderBrush = Res("Divider"); titleBrush = Res("Text.Primary"); bodyBrush = Res("Text.Secondary"); }
         BorderThickness = new(1);
         CornerRadius = new(style == Kind.Banner ? 10 : 14);
         Cursor = Cursors.Hand;
-        _title.Foreground = cT;
+        _title.Foreground = titleBrush;
         _title.FontSize = style == Kind.Splash ? 17 : 13;
-        _body.Foreground = cB;
+        _body.Foreground = bodyBrush;
         _body.FontSize = style == Kind.Splash ? 13 : 12;
         // Body line height is about 18 at these sizes, so 18 keeps the banner to one line and 36
         // allows two before the ellipsis.
@@ -74,7 +74,7 @@ public sealed class AdCard : Border
         MouseLeftButtonUp         += (_, _) => Open();
 
         var label = new TextBlock { Text = L.T("광고"), FontSize = 10, FontWeight = FontWeights.SemiBold,
-            Foreground = cB, Margin = new(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
+            Foreground = bodyBrush, Margin = new(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
 
         var icon = new Border { CornerRadius = new(style == Kind.Splash ? 14 : 8), ClipToBounds = true, Child = _icon, VerticalAlignment = VerticalAlignment.Top };
 
@@ -84,7 +84,7 @@ public sealed class AdCard : Border
             Kind.Promo  => "promo",
             Kind.Banner => "manager",
             _           => "splash-card",
-        }, cB);
+        }, bodyBrush);
         var header = new DockPanel();
         // In the splash layout the label sits at the right end of the title row; the other
         // variants put it first.
@@ -126,7 +126,7 @@ public sealed class AdCard : Border
                 Width = 320; Padding = new(14, 12, 12, 10);
                 icon.Height = icon.Width = 40;
                 var close = new Button { Content = "✕", Width = 22, Height = 22, Background = Brushes.Transparent,
-                    BorderThickness = new(0), Foreground = cB, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Top };
+                    BorderThickness = new(0), Foreground = bodyBrush, Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Top };
                 // Handled keeps the close click from reaching the card's mouse-up handler and
                 // opening the ad.
                 close.Click += (_, e) => { e.Handled = true; Closed?.Invoke(); };
@@ -135,11 +135,11 @@ public sealed class AdCard : Border
                 text.Children.Add(header);
                 text.Children.Add(_body);
 
-                var footerP = new DockPanel { Margin = new(0, 8, 0, 0) };
+                var promoFooter = new DockPanel { Margin = new(0, 8, 0, 0) };
                 DockPanel.SetDock(_cta, Dock.Right);
-                footerP.Children.Add(_cta);
-                footerP.Children.Add(inquiry);
-                text.Children.Add(footerP);
+                promoFooter.Children.Add(_cta);
+                promoFooter.Children.Add(inquiry);
+                text.Children.Add(promoFooter);
 
                 var row = new DockPanel();
                 DockPanel.SetDock(icon, Dock.Left);

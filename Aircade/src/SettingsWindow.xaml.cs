@@ -177,7 +177,7 @@ public partial class SettingsWindow : Window
         _loading = true;
         // Selects the preset row without re-entering OnPresetChanged; a profile matching no preset
         // selects the trailing custom entry at index All.Count.
-        Preset.SelectedIndex = named is { } np ? (int)np : DevicePresets.All.Count;
+        Preset.SelectedIndex = named is { } preset ? (int)preset : DevicePresets.All.Count;
         _loading = false;
 
         var notes = new List<string> { StorageChanged ? L.T("⚠ 저장 공간을 바꾸면 기기가 초기화됩니다. 설치한 게임, 로그인한 계정, 게임 저장 데이터가 모두 지워집니다.") : L.T("적용하면 안드로이드가 다시 시작됩니다. 설치한 게임과 데이터는 그대로입니다.") };

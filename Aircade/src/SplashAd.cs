@@ -90,22 +90,22 @@ public sealed class SplashAd : Grid
     {
         // Text and icon scale with the surface size. With an image the text block sits
         // bottom-left over the shade; without one it is centred and the icon is larger.
-        bool img = _image.Source is not null;
-        // k is 1 at 1000×560. A 1500×700 surface gives min(1.5, 1.25) = 1.25; very small or large
+        bool hasImage = _image.Source is not null;
+        // The scale is 1 at 1000×560. A 1500×700 surface gives min(1.5, 1.25) = 1.25; very small or large
         // windows are held between 0.6 and 1.4.
-        double k = Math.Clamp(Math.Min(ActualWidth / 1000, ActualHeight / 560), 0.6, 1.4);
-        _title.FontSize = Math.Round(30 * k);
-        _body.FontSize = Math.Round(15 * k);
-        // At k = 1 the icon is 64 with an image and round(89.6) = 90 without one, giving a corner
+        double scale = Math.Clamp(Math.Min(ActualWidth / 1000, ActualHeight / 560), 0.6, 1.4);
+        _title.FontSize = Math.Round(30 * scale);
+        _body.FontSize = Math.Round(15 * scale);
+        // At scale = 1 the icon is 64 with an image and round(89.6) = 90 without one, giving a corner
         // radius of 19.8.
-        double icon = Math.Round(64 * k * (img ? 1 : 1.4));   // larger icon in the solid variant
+        double icon = Math.Round(64 * scale * (hasImage ? 1 : 1.4));   // larger icon in the solid variant
         _iconBox.Width = _iconBox.Height = icon;
         _iconBox.CornerRadius = new(icon * 0.22);
-        _shade.Visibility = img ? Visibility.Visible : Visibility.Collapsed;
+        _shade.Visibility = hasImage ? Visibility.Visible : Visibility.Collapsed;
         // The text is capped at half the width so it stays over the darker left part of the shade.
-        if (img) { _text.HorizontalAlignment = HorizontalAlignment.Left; _text.VerticalAlignment = VerticalAlignment.Bottom;  _text.Margin = new(Math.Round(40 * k), 0, 0, 72); _text.MaxWidth = Math.Min(ActualWidth * 0.5, 520 * k);
+        if (hasImage) { _text.HorizontalAlignment = HorizontalAlignment.Left; _text.VerticalAlignment = VerticalAlignment.Bottom;  _text.Margin = new(Math.Round(40 * scale), 0, 0, 72); _text.MaxWidth = Math.Min(ActualWidth * 0.5, 520 * scale);
             _title.TextAlignment = _body.TextAlignment = TextAlignment.Left; _iconBox.HorizontalAlignment = _cta.HorizontalAlignment = HorizontalAlignment.Left; }
-        else { _text.HorizontalAlignment = HorizontalAlignment.Center; _text.VerticalAlignment = VerticalAlignment.Center;  _text.Margin = new(32, 0, 32, 40); _text.MaxWidth = 560 * k; _title.TextAlignment = _body.TextAlignment = TextAlignment.Center;  _iconBox.HorizontalAlignment = _cta.HorizontalAlignment = HorizontalAlignment.Center; }
+        else { _text.HorizontalAlignment = HorizontalAlignment.Center; _text.VerticalAlignment = VerticalAlignment.Center;  _text.Margin = new(32, 0, 32, 40); _text.MaxWidth = 560 * scale; _title.TextAlignment = _body.TextAlignment = TextAlignment.Center;  _iconBox.HorizontalAlignment = _cta.HorizontalAlignment = HorizontalAlignment.Center; }
     }
 
     public void Show(Ad ad)

@@ -79,8 +79,8 @@ public static class CompatRules {
         if (when.MaxAppVersion is not null && CompareVersions(context.AppVersion, when.MaxAppVersion) > 0) return false;
         if (when.MinMemoryMB is { } min && context.MemoryMB < min) return false;
         if (when.MaxMemoryMB is { } max && context.MemoryMB > max) return false;
-        if (when.MinCores is { } mc && context.Cores < mc) return false;
-        if (when.MaxCores is { } xc && context.Cores > xc) return false;
+        if (when.MinCores is { } minCores && context.Cores < minCores) return false;
+        if (when.MaxCores is { } maxCores && context.Cores > maxCores) return false;
         // Matching is a case-insensitive substring test, so "nvidia" matches "NVIDIA GeForce".
         if (when.GpuContains is not null
             && !context.Gpu.Contains(when.GpuContains, StringComparison.OrdinalIgnoreCase)) return false;

@@ -33,12 +33,12 @@ public static class EnginePort
                 continue;
             }
 
-            var edgePath = FileLock.PortPath(candidate, dataDir);
+            var lockPath = FileLock.PortPath(candidate, dataDir);
             // Zero wait makes a busy port's lock fail at once so the scan moves on.
-            var edge = FileLock.TryAcquire(edgePath, TimeSpan.Zero);
-            if (edge != null)
+            var portLock = FileLock.TryAcquire(lockPath, TimeSpan.Zero);
+            if (portLock != null)
             {
-                return (candidate, edge);
+                return (candidate, portLock);
             }
         }
 
@@ -57,11 +57,11 @@ public static class EnginePort
                 continue;
             }
 
-            var edgePath = FileLock.PortPath(start, dataDir);
-            var edge = FileLock.TryAcquire(edgePath, TimeSpan.Zero);
-            if (edge != null)
+            var lockPath = FileLock.PortPath(start, dataDir);
+            var portLock = FileLock.TryAcquire(lockPath, TimeSpan.Zero);
+            if (portLock != null)
             {
-                return (start, edge);
+                return (start, portLock);
             }
         }
 

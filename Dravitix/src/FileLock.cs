@@ -34,14 +34,14 @@ public sealed class FileLock : IDisposable
     /// <summary>요청을 가져가면서 치운다.</summary>
     public static bool TakeStopRequest(string id, string dataDir)
     {
-        var edgePath = StopRequestPath(id, dataDir);
-        if (!File.Exists(edgePath))
+        var path = StopRequestPath(id, dataDir);
+        if (!File.Exists(path))
         {
             return false;
         }
 
         // A failed delete still counts as taken, so the same request may be seen again next poll.
-        try { File.Delete(edgePath); }
+        try { File.Delete(path); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         return true;
     }
@@ -51,7 +51,7 @@ public sealed class FileLock : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Wait defaults to 250 ms; TimeSpan.Zero gives exactly one attempt.
-        var edgePath = DateTime.UtcNow + (wait ?? TimeSpan.FromMilliseconds(250));
+        var deadline = DateTime.UtcNow + (wait ?? TimeSpan.FromMilliseconds(250));
         while (true)
         {
             try
@@ -68,7 +68,7 @@ public sealed class FileLock : IDisposable
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
 
-            if (DateTime.UtcNow >= edgePath)
+            if (DateTime.UtcNow >= deadline)
             {
                 return null;
             }

@@ -14,20 +14,20 @@ public static class GamepadMap
 
     /// <summary>키 설정이 부르는 칸 이름별 눌림 상태 — 트리거와 왼쪽 스틱도 단추로 본다</summary>
     public static Dictionary<string, bool> Buttons(
-        ushort b, byte leftTrigger, byte rightTrigger, short lx, short ly) => new()
+        ushort buttons, byte leftTrigger, byte rightTrigger, short lx, short ly) => new()
     {
-        ["PadA"] = (b & 0x1000) != 0,
-        ["PadB"] = (b & 0x2000) != 0,
-        ["PadX"] = (b & 0x4000) != 0,
-        ["PadY"] = (b & 0x8000) != 0,
-        ["PadL1"] = (b & 0x0100) != 0,
-        ["PadR1"] = (b & 0x0200) != 0,
+        ["PadA"] = (buttons & 0x1000) != 0,
+        ["PadB"] = (buttons & 0x2000) != 0,
+        ["PadX"] = (buttons & 0x4000) != 0,
+        ["PadY"] = (buttons & 0x8000) != 0,
+        ["PadL1"] = (buttons & 0x0100) != 0,
+        ["PadR1"] = (buttons & 0x0200) != 0,
         ["PadL2"] = leftTrigger > 128,
         ["PadR2"] = rightTrigger > 128,
-        ["PadUp"] = (b & 0x0001) != 0 || ly > StickPress,
-        ["PadDown"] = (b & 0x0002) != 0 || ly < -StickPress,
-        ["PadLeft"] = (b & 0x0004) != 0 || lx < -StickPress,
-        ["PadRight"] = (b & 0x0008) != 0 || lx > StickPress,
+        ["PadUp"] = (buttons & 0x0001) != 0 || ly > StickPress,
+        ["PadDown"] = (buttons & 0x0002) != 0 || ly < -StickPress,
+        ["PadLeft"] = (buttons & 0x0004) != 0 || lx < -StickPress,
+        ["PadRight"] = (buttons & 0x0008) != 0 || lx > StickPress,
     };
 
     /// <summary>카메라 스틱 → 초당 회전.

@@ -46,10 +46,10 @@ public sealed class InstanceStore
 
         // The default device keeps a saved name if it has one, but its record is always rebuilt
         // and put first; duplicates of it in the file are dropped.
-        var dravitixName = all.FirstOrDefault(r => r.Id == "dravitix")?.Name ?? L.T("기본");
+        var defaultName = all.FirstOrDefault(r => r.Id == "dravitix")?.Name ?? L.T("기본");
         // Records whose Id fails Instance.IsValidId are silently dropped here, and the next Save
         // writes the list without them.
-        return [new InstanceRecord("dravitix", dravitixName), .. all.Where(r => r.Id != "dravitix" && Instance.IsValidId(r.Id))];
+        return [new InstanceRecord("dravitix", defaultName), .. all.Where(r => r.Id != "dravitix" && Instance.IsValidId(r.Id))];
     }
 
     private void Save(List<InstanceRecord> records)
@@ -148,7 +148,7 @@ public sealed class InstanceStore
         // files but no dangling record.
         Save(Load().Where(r => r.Id != id).ToList());
 
-        foreach (var edgePath in new[]
+        foreach (var file in new[]
         {
             AvdIni(id),
             Path.Combine(dir, "engine" + Instance.FileSuffix(id) + ".log"),
@@ -159,7 +159,7 @@ public sealed class InstanceStore
         {
             // Each side file is deleted on its own; locked or missing files are skipped so the
             // rest still go.
-            try { File.Delete(edgePath); }
+            try { File.Delete(file); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
 
@@ -174,7 +174,7 @@ public sealed class InstanceStore
     /// <summary>실행 흔적(<see cref="Leftovers"/>)과 잠금 파일은 복제에 넘기지 않는다.</summary>
     public InstanceRecord Clone(string sourceId, string name)
     {
-        var take = CleanName(name);
+        var clean = CleanName(name);
         if (!Contains(sourceId))
         {
             throw new InvalidOperationException(L.T("기기를 찾을 수 없습니다."));
@@ -200,7 +200,7 @@ public sealed class InstanceStore
         {
             CopyDevice(src, staging);
             var configPath = Path.Combine(staging, "config.ini");
-            File.WriteAllText(configPath, RenamedConfig(File.ReadAllText(configPath), newId, take));
+            File.WriteAllText(configPath, RenamedConfig(File.ReadAllText(configPath), newId, clean));
 
             // 폴더를 먼저 옮기고 .ini를 쓴다.
             Directory.Move(staging, AvdDir(newId));
@@ -210,7 +210,7 @@ public sealed class InstanceStore
 
             // The name is made unique only now, after copying, against the list as it stands at
             // this point.
-            var record = new InstanceRecord(newId, UniqueName(take));
+            var record = new InstanceRecord(newId, UniqueName(clean));
             Save([.. Load(), record]);
             return record;
         }

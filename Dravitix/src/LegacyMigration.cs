@@ -59,10 +59,10 @@ public static class LegacyMigration
             try
             {
                 var text = File.ReadAllText(ini);
-                var maybe = RewritePaths(text, old, fresh);
+                var rewritten = RewritePaths(text, old, fresh);
                 // Files are written only when something changed, keeping their timestamps
                 // otherwise.
-                if (maybe != text) File.WriteAllText(ini, maybe);
+                if (rewritten != text) File.WriteAllText(ini, rewritten);
             }
             catch (IOException) { /* leave an unreadable file; it may have its own reason */ }
             catch (UnauthorizedAccessException) { }

@@ -44,9 +44,9 @@ public static class WindowGrid
     {
         // Inner space is clamped to at least 1 so that a cell smaller than the chrome still gives
         // a positive scale. A zero display size would divide by zero here.
-        var k = Math.Min(Math.Max(cell.Width - chromeWidth, 1) / displayWidth, Math.Max(cell.Height - chromeHeight, 1) / displayHeight);
-        var width = Math.Round(displayWidth * k) + chromeWidth;
-        var height = Math.Round(displayHeight * k) + chromeHeight;
+        var scale = Math.Min(Math.Max(cell.Width - chromeWidth, 1) / displayWidth, Math.Max(cell.Height - chromeHeight, 1) / displayHeight);
+        var width = Math.Round(displayWidth * scale) + chromeWidth;
+        var height = Math.Round(displayHeight * scale) + chromeHeight;
         // The result may be larger than the cell when the clamp applies, and centering then gives
         // negative offsets.
         return new GridRect(cell.X + Math.Round((cell.Width - width) / 2), cell.Y + Math.Round((cell.Height - height) / 2), width, height);
