@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     private readonly FrameGate _gate = new();
     private ScreenGeometry _geometry = new(Engine.Width, Engine.Height);
     private string? _package;
-    private string _profile = "기본";
+    private string _profile = KeyMapStore.DefaultProfile;
     private KeyMap? _keyMap;
     private KeyMapper? _keyMapper;
     private EditStep _edit = EditStep.Off;
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         var detail = _recorder is null
             ? L.T("안드로이드도 함께 꺼집니다.")
             : L.T("안드로이드도 함께 꺼집니다. 녹화는 지금까지의 내용으로 저장됩니다.");
-        var question = Instance.CurrentId == "dravitix"
+        var question = Instance.CurrentId == Instance.DefaultId
             ? L.T("Aircade 를 닫을까요?")
             : L.F($"‘{new InstanceStore(Engine.DataDir).NameOf(Instance.CurrentId)}’ 기기를 닫을까요?");
         if (!QuitPrompt.Ask(this, question, detail)) return false;
@@ -200,8 +200,8 @@ public partial class MainWindow : Window
 
     private void FitToWorkArea()
     {
-        var chrome = Width - 1280 - SidebarWidth;
-        var reserved = Height - 720;
+        var chrome = Width - Engine.DefaultScreenWidth - SidebarWidth;
+        var reserved = Height - Engine.DefaultScreenHeight;
         var work = SystemParameters.WorkArea;
         var scale = Math.Min(1.0, Math.Min((work.Width - SidebarWidth - chrome) / Engine.Width, (work.Height - reserved) / Engine.Height));
         Width = Math.Round(Engine.Width * scale) + SidebarWidth + chrome;
@@ -610,10 +610,9 @@ public partial class MainWindow : Window
     // 진단 정보를 보내기 전에 사용자에게 먼저 보인다. 그래픽은 엔진 정보에서 얻는다.
     private async void OnReportProblem(object sender, RoutedEventArgs e)
     {
-        var graphics = _connection is not null && _booted
+        _graphicsInfo = _connection is not null && _booted
             ? "graphics: " + await Engine.GraphicsInfoAsync(_connection.Serial)
             : "graphics: unknown";
-        _graphicsInfo = graphics;
         var version = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "dev";
         var info = string.Join("\n",
             $"Aircade {version}",
@@ -750,9 +749,7 @@ public partial class MainWindow : Window
     {
         KeyLabels.Children.Clear();
         if (_keyMap is null || (_edit == EditStep.Off && !_prefs.ShowKeys)) return;
-        var (fitWidth, fitHeight, scale) = _geometry.Fit(ScreenArea.ActualWidth, ScreenArea.ActualHeight);
-        var left = fitWidth;
-        var top = fitHeight;
+        var (left, top, scale) = _geometry.Fit(ScreenArea.ActualWidth, ScreenArea.ActualHeight);
         foreach (var binding in _keyMap.Bindings)
         {
             var text = binding.Type switch
@@ -1024,7 +1021,7 @@ public partial class MainWindow : Window
         {
             var item = new MenuItem
             {
-                Header = HotkeyTable.Defaults.First(d => d.Item1 == id).Item2,
+                Header = HotkeyTable.Defaults.First(d => d.Id == id).Name,
                 IsChecked = isChecked,
                 InputGestureText = _hotkeys.Key(id)?.Title ?? ""
             };
@@ -1048,7 +1045,7 @@ public partial class MainWindow : Window
         }
 
         void Command(string id, bool isChecked = false)
-            => Item(HotkeyTable.Defaults.First(d => d.Item1 == id).Item2, _actions[id], isChecked, _hotkeys.Key(id)?.Title);
+            => Item(HotkeyTable.Defaults.First(d => d.Id == id).Name, _actions[id], isChecked, _hotkeys.Key(id)?.Title);
 
         void Group(string title, string icon)
         {
@@ -1125,7 +1122,7 @@ public partial class MainWindow : Window
             Item(KeyMapStore.DisplayName(name), () => SwitchProfile(name), name == _profile);
         root.Items.Add(new Separator());
         Item(L.T("새 프로필…"), NewProfile);
-        Item(L.T("지금 프로필 삭제"), DeleteProfile, enabled: _profile != "기본");
+        Item(L.T("지금 프로필 삭제"), DeleteProfile, enabled: _profile != KeyMapStore.DefaultProfile);
         root.Items.Add(new Separator());
         Item(L.T("내보내기…"), ExportKeys);
         Item(L.T("불러오기…"), ImportKeys);
@@ -1160,7 +1157,7 @@ public partial class MainWindow : Window
     {
         if (_package is not { } package) return;
         _keyMaps.Delete(package, _profile);
-        SwitchProfile("기본");
+        SwitchProfile(KeyMapStore.DefaultProfile);
     }
 
     private void ExportKeys()

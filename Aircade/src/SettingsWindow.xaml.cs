@@ -55,12 +55,11 @@ public partial class SettingsWindow : Window
         StorageChoice.ItemsSource = _storageSizes.Select(size =>
         {
             var full = !_storageAllowed.Contains(size);
-            var item = new ComboBoxItem
+            return new ComboBoxItem
             {
                 Content = Storage.Title(size) + (size == _currentStorage ? L.T(" (지금)") : full ? L.T(" (PC 공간 부족)") : ""),
                 IsEnabled = size == _currentStorage || !full,
             };
-            return item;
         }).ToList();
         // With no installed size known, the first choice is selected and StorageChanged stays
         // false, so no wipe warning is shown.
@@ -184,7 +183,7 @@ public partial class SettingsWindow : Window
         if (device.Resolution.IsPortrait) notes.Add(L.T("세로 화면에서는 가로 기준으로 만든 키 설정 위치가 맞지 않을 수 있습니다."));
         // For example, 1920×1080 is 2,073,600 pixels against 921,600 for 1280×720, so it adds the
         // slowdown note.
-        if (device.Width * device.Height > 1280 * 720) notes.Add(L.T("해상도를 높이면 게임이 느려질 수 있습니다."));
+        if (device.Width * device.Height > Engine.DefaultScreenWidth * Engine.DefaultScreenHeight) notes.Add(L.T("해상도를 높이면 게임이 느려질 수 있습니다."));
         if (device.Fps > 60) notes.Add(L.T("60 FPS 를 넘게 설정해도 게임이 지원해야 빨라집니다."));
         if (TextureBox.IsChecked == true) notes.Add(L.T("텍스처가 깨지거나 검게 나오면 이 항목을 끄세요."));
         Note.Text = string.Join("\n", notes);

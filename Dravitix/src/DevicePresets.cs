@@ -20,13 +20,12 @@ public static class DevicePresets
     {
         // Every preset is clamped to the host limits, so on a small host two presets can clamp to
         // the same profile.
-        var profile = preset switch
+        return preset switch
         {
             DevicePreset.Low => new DeviceProfile(2, 3072, 960, 540, 240, 30).Validated(limits),
             DevicePreset.High => new DeviceProfile(8, 8192, 1920, 1080, 480, 60).Validated(limits),
             _ => DeviceProfile.Standard(limits)
         };
-        return profile;
     }
 
     /// <summary>

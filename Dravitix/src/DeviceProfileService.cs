@@ -60,14 +60,14 @@ public sealed record DeviceProfile(int Cores, int MemoryMB, int Width, int Heigh
     // 새로 만들 기기는 1280×720·320 dpi·60 fps에 엔진이 권하는 코어·메모리로 만들고 한계 안으로 맞춥니다.
     public static DeviceProfile Standard(HostLimits limits) => new DeviceProfile(
         Engine.CpuCores(limits.Processors), Engine.RamMegabytes(limits.MemoryMB * 1024L * 1024L),
-        1280, 720, 320, 60).Validated(limits);
+        Engine.DefaultScreenWidth, Engine.DefaultScreenHeight, 320, 60).Validated(limits);
 
     // 저장된 값은 만든 당시의 한계에 맞춘 것이므로 지금의 한계 안으로 다시 들게 하고,
     // 목록에 없는 값은 기본값으로 바꿉니다.
     public DeviceProfile Validated(HostLimits limits)
     {
         var resolution = Dravitix.Resolution.All.Contains(Resolution)
-            ? Resolution : new(1280, 720);
+            ? Resolution : new(Engine.DefaultScreenWidth, Engine.DefaultScreenHeight);
         // This takes the largest option not above the saved value; if the saved value is below
         // every option, the smallest option is used.
         int memory = limits.MemoryOptions.LastOrDefault(m => m <= MemoryMB);

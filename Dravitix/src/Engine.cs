@@ -596,8 +596,6 @@ public static partial class Engine
         // A live process gets two minutes to connect; one that has exited
         // still gets ten seconds for a connection it may already have made.
         exited = null;
-        // There are two limits. A live process gets two minutes in all, and once it has exited,
-        // ten more seconds for a marker it may already have written.
         while (DateTime.UtcNow - started < TimeSpan.FromMinutes(2)
                && (exited is null || DateTime.UtcNow - exited.Value < TimeSpan.FromSeconds(10)))
         {

@@ -33,10 +33,10 @@ public sealed class SettingsStore
 
     /// <summary>The file an instance uses. <c>dravitix</c> keeps the original name.</summary>
     public static string PathFor(string id, string dataDir) =>
-        System.IO.Path.Combine(dataDir, id == "dravitix" ? "settings.json" : $"settings-{id}.json");
+        System.IO.Path.Combine(dataDir, id == Instance.DefaultId ? "settings.json" : $"settings-{id}.json");
 
     public static SettingsStore ForInstance(string id) =>
-        id == "dravitix" ? Default : new SettingsStore(PathFor(id, Engine.DataDir));
+        id == Instance.DefaultId ? Default : new SettingsStore(PathFor(id, Engine.DataDir));
 
     /// <summary>
     /// This is resolved once and then cached, so a later change to Instance.CurrentId does not

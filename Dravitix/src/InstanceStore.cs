@@ -46,10 +46,10 @@ public sealed class InstanceStore
 
         // The default device keeps a saved name if it has one, but its record is always rebuilt
         // and put first; duplicates of it in the file are dropped.
-        var defaultName = all.FirstOrDefault(r => r.Id == "dravitix")?.Name ?? L.T("기본");
+        var defaultName = all.FirstOrDefault(r => r.Id == Instance.DefaultId)?.Name ?? L.T("기본");
         // Records whose Id fails Instance.IsValidId are silently dropped here, and the next Save
         // writes the list without them.
-        return [new InstanceRecord("dravitix", defaultName), .. all.Where(r => r.Id != "dravitix" && Instance.IsValidId(r.Id))];
+        return [new InstanceRecord(Instance.DefaultId, defaultName), .. all.Where(r => r.Id != Instance.DefaultId && Instance.IsValidId(r.Id))];
     }
 
     private void Save(List<InstanceRecord> records)
@@ -134,7 +134,7 @@ public sealed class InstanceStore
     /// <summary>기본 기기이거나 없는 ID는 예외.</summary>
     public void Remove(string id)
     {
-        if (id == "dravitix")
+        if (id == Instance.DefaultId)
         {
             throw new InvalidOperationException(L.T("기본 기기는 지울 수 없습니다."));
         }
@@ -204,7 +204,7 @@ public sealed class InstanceStore
 
             // 폴더를 먼저 옮기고 .ini를 쓴다.
             Directory.Move(staging, AvdDir(newId));
-            File.WriteAllText(AvdIni(newId), $"avd.ini.encoding=UTF-8\npath={AvdDir(newId)}\ntarget=android-36\n");
+            File.WriteAllText(AvdIni(newId), $"avd.ini.encoding=UTF-8\npath={AvdDir(newId)}\ntarget={Engine.ImageTarget}\n");
             // The device settings go along, or the first start rebuilds the clone from the standard profile.
             new SettingsStore(SettingsStore.PathFor(newId, dir)).Save(new SettingsStore(SettingsStore.PathFor(sourceId, dir)).Load());
 

@@ -21,7 +21,7 @@ public sealed class KeyBinding
     public bool Uses(string name)
         => Key == name || Up == name || Down == name || Left == name || Right == name;
 
-    /// <summary>"tap" | "look".</summary>
+    /// <summary>"tap" | "joystick" | "look".</summary>
     public string Type { get; set; } = "tap";
 
     public double Radius { get; set; } = 0.12;
