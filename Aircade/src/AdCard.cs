@@ -41,8 +41,6 @@ public sealed class AdCard : Border
     /// <param name="light">Keeps a light surface regardless of the theme. Ignored by Promo.</param>
     public AdCard(Kind style, bool light = false)
     {
-        // Brushes are looked up from the current theme's resources.
-        static Brush Res(string key) => (Brush)Application.Current.FindResource(key);
         _image = new() { Stretch = Stretch.UniformToFill, Height = 236, Visibility = Visibility.Collapsed };
         _icon = new() { Stretch = Stretch.Uniform };
         _title = new() { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
@@ -50,9 +48,9 @@ public sealed class AdCard : Border
         _cta = new();
         _style = style;
         Brush titleBrush, bodyBrush;
-        if (style == Kind.Promo) { Background = Res("Overlay.Toast"); BorderBrush = Res("Overlay.Border"); titleBrush = Res("Text.Primary"); bodyBrush = Res("Text.Secondary"); }
+        if (style == Kind.Promo) { Background = ThemeBrush("Overlay.Toast"); BorderBrush = ThemeBrush("Overlay.Border"); titleBrush = ThemeBrush("Text.Primary"); bodyBrush = ThemeBrush("Text.Secondary"); }
         else if (light) { Background = Brushes.White; BorderBrush = new SolidColorBrush(Color.FromRgb(228, 228, 224)); titleBrush = new SolidColorBrush(Color.FromRgb(23, 24, 26)); bodyBrush = new SolidColorBrush(Color.FromRgb(91, 95, 102)); }
-        else { Background = Res("Surface1"); BorderBrush = Res("Divider"); titleBrush = Res("Text.Primary"); bodyBrush = Res("Text.Secondary"); }
+        else { Background = ThemeBrush("Surface1"); BorderBrush = ThemeBrush("Divider"); titleBrush = ThemeBrush("Text.Primary"); bodyBrush = ThemeBrush("Text.Secondary"); }
         BorderThickness = new(1);
         CornerRadius = new(style == Kind.Banner ? 10 : 14);
         Cursor = Cursors.Hand;
@@ -265,6 +263,7 @@ public sealed class AdCard : Border
 
     private void Open() => OpenUrl(Ad?.Url);
 
+    /// <summary>Brushes are looked up from the current theme's resources.</summary>
     internal static Brush ThemeBrush(string key) => (Brush)Application.Current.FindResource(key);
 
     internal static TextBlock InquiryLink(string from, Brush color)
